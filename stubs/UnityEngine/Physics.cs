@@ -11,7 +11,6 @@ namespace UnityEngine {
     public struct RaycastHit {
         public Collider collider;
         public Vector3 point, normal;
-        public float distance;
     }
 
     public static class Physics {
@@ -42,7 +41,7 @@ namespace UnityEngine {
                 if (axis < 0 || enter < 0 || enter > exit || enter > maxDistance) continue;
                 float side = Get(direction, axis) > 0 ? -1 : 1;
                 var normal = axis == 0 ? new Vector3(side, 0, 0) : axis == 1 ? new Vector3(0, side, 0) : new Vector3(0, 0, side);
-                yield return new RaycastHit { collider = c, point = origin + direction * enter, normal = normal, distance = enter };
+                yield return new RaycastHit { collider = c, point = origin + direction * enter, normal = normal };
             }
         }
         static float Get(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
