@@ -98,7 +98,7 @@ namespace UnityEngine {
         public Vector3 localScale = Vector3.one;
         public Vector3 position {
             get => parent == null ? localPosition : parent.TransformPoint(localPosition);
-            set => localPosition = parent == null ? value : Div(value - parent.position, parent.lossyScale);
+            set => localPosition = parent == null ? value : parent.InverseTransformVector(value - parent.position);
         }
         public Vector3 lossyScale => parent == null ? localScale : Vector3.Scale(parent.lossyScale, localScale);
         public void SetParent(Transform p, bool worldPositionStays) {

@@ -27,7 +27,7 @@ namespace UnityEngine {
         static IEnumerable<RaycastHit> Cast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) {
             foreach (var c in Object.FindObjectsOfType<Collider>()) {
                 if (!c.enabled || (layerMask & (1 << c.gameObject.layer)) == 0) continue;
-                Vector3 lo = c.transform.position - c.transform.lossyScale * .5f, hi = c.transform.position + c.transform.lossyScale * .5f;
+                Vector3 center = c.transform.position, half = c.transform.lossyScale * .5f, lo = center - half, hi = center + half;
                 float enter = float.NegativeInfinity, exit = float.PositiveInfinity; int axis = -1;
                 for (int i = 0; i < 3; i++) {
                     float o = Get(origin, i), d = Get(direction, i), a = Get(lo, i), b = Get(hi, i);
