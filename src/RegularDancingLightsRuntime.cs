@@ -166,8 +166,7 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
         foreach(var e in attached.Values){
             if(e.root==null || e.original==null)continue;
             float t=Time.time;
-            int count=e.orbs.Length;
-            for(int i=0;i<count;i++){
+            for(int i=0;i<e.orbs.Length;i++){
                 UpdateOrbPosition(e,i,t);
             }
         }
@@ -260,8 +259,8 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
         Effect e=new Effect(); e.original=r; e.originalEnabled=r.enabled; e.root=new GameObject("SV_RegularDancingLights_EffectsOnly"); e.root.transform.SetParent(f.transform,false); e.root.layer=f.gameObject.layer; e.root.SetActive(false);
         try{
         Bounds original=f.sharedMesh.bounds; e.diameter=diameter;
-        Vector3[] six=positions; Vector3[] p=ExpandToEight(six);
-        Vector3 modelCenter=Vector3.zero; for(int a=0;a<p.Length;a++)modelCenter+=p[a]; modelCenter/=(float)p.Length;
+        Vector3[] p=ExpandToEight(positions);
+        Vector3 modelCenter=Vector3.zero; for(int a=0;a<p.Length;a++)modelCenter+=p[a]; modelCenter/=p.Length;
         for(int i=0;i<p.Length;i++){
             Vector3 offset=p[i]-modelCenter;
             // Spreads the eight points 35% further apart horizontally about their centroid.
@@ -394,8 +393,7 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
     }
     private Vector3 Flight(FallingEmber x,float t){
         float angle=x.phase+6.28318530718f*x.turns*t/x.duration;
-        float radius=1f;
-        return x.origin+x.axis*(x.speed*t)+x.radius*radius*(x.u*Mathf.Cos(angle)+x.v*Mathf.Sin(angle));
+        return x.origin+x.axis*(x.speed*t)+x.radius*(x.u*Mathf.Cos(angle)+x.v*Mathf.Sin(angle));
     }
     private void Deposit(Effect e,FallingEmber x,Vector3 pos,float born){
         if(e.residue.Count>=ResidueCapacity)return;
