@@ -187,23 +187,23 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
         Vector3 basePos=e.bases[i]+d*new Vector3(15.75f*drift, 2f*bob, 15.75f*lateral);
         Vector3 o=e.root.transform.TransformPoint(basePos+localOffset);
         Vector3 rootOrbPosition=e.root.transform.TransformPoint(basePos);
-        // actualDia is world units per inch, taking the orb as 1.772 inches across.
-        float dia=e.worldDiameter[i], actualDia=dia/OrbDiameterInches;
+        // World units per inch, taking the orb as 1.772 inches across.
+        float orbDiameter=e.worldDiameter[i], unitsPerInch=orbDiameter/OrbDiameterInches;
         // Each orb hops on its own cycle of 4 to 6.5 seconds. It rests for the first 30% of each
         // cycle, then rises along sin². For example, phase 0.65 gives active 0.5 and sweep 1, the
         // full 12 to 18 inch peak.
         float cadence=4f+2.5f*Mathf.Clamp01(Mathf.PerlinNoise(seed+151f,.31f));
-        float stamped=t/cadence+seed*.137f, phaseIndex=Mathf.Floor(stamped), phase=stamped-phaseIndex;
+        float cycles=t/cadence+seed*.137f, phaseIndex=Mathf.Floor(cycles), phase=cycles-phaseIndex;
         float active=Mathf.Clamp01((phase-.3f)/.7f), sweep=Mathf.Sin(Mathf.PI*active);
         float arcHeight=12f+6f*Mathf.Clamp01(Mathf.PerlinNoise(seed+211f,phaseIndex*.73f));
-        o.y+=actualDia*arcHeight*sweep*sweep;
+        o.y+=unitsPerInch*arcHeight*sweep*sweep;
         // Clearance is half the orb diameter plus 4 inches. The ground ray starts 6 inches above
         // the higher of the raised and unraised positions, so a hop cannot start the cast below a
         // ledge the orb is over.
-        float required=dia*.5f+GroundClearanceInches*actualDia, bottomY=Mathf.Max(rootOrbPosition.y,o.y)+6f*actualDia;
-        Vector3 castFrom=new Vector3(o.x,bottomY,o.z);
+        float required=orbDiameter*.5f+GroundClearanceInches*unitsPerInch, castY=Mathf.Max(rootOrbPosition.y,o.y)+6f*unitsPerInch;
+        Vector3 castFrom=new Vector3(o.x,castY,o.z);
         // The ray reaches at least 120 inches, or far enough to end 24 inches below the root.
-        float maxDistance=Mathf.Max(120f*actualDia, bottomY-e.root.transform.position.y+24f*actualDia);
+        float maxDistance=Mathf.Max(120f*unitsPerInch, castY-e.root.transform.position.y+24f*unitsPerInch);
         // ~4 clears layer 2, the Ignore Raycast layer. Trigger colliders are ignored.
         int count=Physics.RaycastNonAlloc(castFrom, Vector3.down, groundHits, maxDistance, ~4, QueryTriggerInteraction.Ignore);
         // A full buffer may have dropped hits, so the cast is repeated with the allocating form to
@@ -228,12 +228,12 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
         // dictionary cannot change during enumeration.
         var stale=new List<int>(); foreach(var kv in attached) if(kv.Value.original==null || kv.Value.root==null){ if(kv.Value.root!=null)UnityEngine.Object.Destroy(kv.Value.root); if(kv.Value.original!=null)kv.Value.original.enabled=kv.Value.originalEnabled; stale.Add(kv.Key);}
         foreach(int key in stale)attached.Remove(key);
-        int mixed=0,newMatches=0;
+        int meshes=0,newMatches=0;
         foreach(var f in FindObjectsOfType<MeshFilter>()){
             // Filters are keyed by instance ID, so a filter that is already attached is skipped
             // and gets at most one effect.
-            if(f==null || f.sharedMesh==null || attached.ContainsKey(f.GetInstanceID()))continue; mixed++; Mesh mesh=f.sharedMesh;
-            Vector3[] p; float mDiam; if(!Matches(mesh,out p,out mDiam)){
+            if(f==null || f.sharedMesh==null || attached.ContainsKey(f.GetInstanceID()))continue; meshes++; Mesh mesh=f.sharedMesh;
+            Vector3[] p; float diameter; if(!Matches(mesh,out p,out diameter)){
                 // The reported set limits each warning to once per filter for the session.
                 if((mesh.name.IndexOf("Dancing",StringComparison.OrdinalIgnoreCase)>=0 || mesh.name.IndexOf("SV_Six",StringComparison.OrdinalIgnoreCase)>=0 || f.name.IndexOf("Dancing",StringComparison.OrdinalIgnoreCase)>=0) && reported.Add(f.GetInstanceID()))Logger.LogWarning("Unmatched candidate: "+mesh.name+" vertices="+mesh.vertexCount+" bounds="+mesh.bounds.size+" readable="+mesh.isReadable);
                 continue;
@@ -248,9 +248,9 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
             if(!MaterialsReady()){ if(reported.Add(f.GetInstanceID())) Logger.LogWarning("Required effect shaders unavailable; original retained."); continue; }
             // A failed attach is logged once. The filter stays unattached, so later scans retry
             // it.
-            try{ Attach(f,r,p,mDiam);}catch(Exception ex){ if(reported.Add(f.GetInstanceID()))Logger.LogError("Effects attach failed: "+ex);}
+            try{ Attach(f,r,p,diameter);}catch(Exception ex){ if(reported.Add(f.GetInstanceID()))Logger.LogError("Effects attach failed: "+ex);}
         }
-        scanCount++; if(Time.unscaledTime>=nextSummary){ nextSummary=Time.unscaledTime+30f; Logger.LogInfo("Regular V6.31 scan: "+mixed+" meshes; "+newMatches+" new fingerprints; "+attached.Count+" active attachments; scan "+scanCount); }
+        scanCount++; if(Time.unscaledTime>=nextSummary){ nextSummary=Time.unscaledTime+30f; Logger.LogInfo("Regular V6.31 scan: "+meshes+" meshes; "+newMatches+" new fingerprints; "+attached.Count+" active attachments; scan "+scanCount); }
     }
     private void Attach(MeshFilter f, MeshRenderer r, Vector3[] positions, float diameter){
         // The root starts inactive so lights and particles do nothing until the orbs are
@@ -258,7 +258,7 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
         // which is where the matched centres live.
         Effect e=new Effect(); e.original=r; e.originalEnabled=r.enabled; e.root=new GameObject("SV_RegularDancingLights_EffectsOnly"); e.root.transform.SetParent(f.transform,false); e.root.layer=f.gameObject.layer; e.root.SetActive(false);
         try{
-        Bounds original=f.sharedMesh.bounds; e.diameter=diameter;
+        Bounds meshBounds=f.sharedMesh.bounds; e.diameter=diameter;
         Vector3[] p=ExpandToEight(positions);
         Vector3 modelCenter=Vector3.zero; for(int a=0;a<p.Length;a++)modelCenter+=p[a]; modelCenter/=p.Length;
         for(int i=0;i<p.Length;i++){
@@ -269,25 +269,25 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
         }
         for(int i=0;i<e.orbs.Length;i++){
             // Seeds of 10 to 1000, plus 113 per index, keep each orb's noise paths apart.
-            var o=p[i]; e.bases[i]=o; e.motionSeeds[i]=R(10f,1000f)+i*113f;
-            GameObject det=new GameObject("Dancing orb "+i); det.layer=f.gameObject.layer; det.transform.SetParent(e.root.transform,false); det.transform.localPosition=o; e.orbs[i]=det.transform;
-            GameObject core=GameObject.CreatePrimitive(PrimitiveType.Sphere); core.name="Orb core"; core.layer=f.gameObject.layer; core.transform.SetParent(det.transform,false); core.transform.localScale=Vector3.one*e.diameter;
+            var o=p[i]; e.bases[i]=o; e.motionSeeds[i]=RandomRange(10f,1000f)+i*113f;
+            GameObject orb=new GameObject("Dancing orb "+i); orb.layer=f.gameObject.layer; orb.transform.SetParent(e.root.transform,false); orb.transform.localPosition=o; e.orbs[i]=orb.transform;
+            GameObject core=GameObject.CreatePrimitive(PrimitiveType.Sphere); core.name="Orb core"; core.layer=f.gameObject.layer; core.transform.SetParent(orb.transform,false); core.transform.localScale=Vector3.one*e.diameter;
             // Destroy is deferred to the end of the frame, so the collider is disabled first to
             // keep it out of this frame's physics and ground casts.
             Collider col=core.GetComponent<Collider>(); if(col!=null){col.enabled=false;UnityEngine.Object.Destroy(col);}
-            MeshRenderer core3d=core.GetComponent<MeshRenderer>(); core3d.sharedMaterial=coreMat;
+            MeshRenderer coreRenderer=core.GetComponent<MeshRenderer>(); coreRenderer.sharedMaterial=coreMat;
             // A property block colours each orb without cloning the shared core material.
-            MaterialPropertyBlock block=new MaterialPropertyBlock(); block.SetColor("_Color",colors[i]); core3d.SetPropertyBlock(block);
-            core3d.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; core3d.receiveShadows=false;
-            Vector3 orbScale=det.transform.lossyScale;
+            MaterialPropertyBlock block=new MaterialPropertyBlock(); block.SetColor("_Color",colors[i]); coreRenderer.SetPropertyBlock(block);
+            coreRenderer.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off; coreRenderer.receiveShadows=false;
+            Vector3 orbScale=orb.transform.lossyScale;
             // The largest absolute lossy scale axis turns the mesh-space diameter into world
             // units, with a floor of 0.005.
-            float worldScale=e.diameter*Mathf.Max(Mathf.Abs(orbScale.x),Mathf.Max(Mathf.Abs(orbScale.y),Mathf.Abs(orbScale.z)));
-            float safeDiameter=Mathf.Max(.005f,worldScale);
-            e.sparks[i]=AddParticles(det.transform,Color.black,safeDiameter,false);
+            float scaledDiameter=e.diameter*Mathf.Max(Mathf.Abs(orbScale.x),Mathf.Max(Mathf.Abs(orbScale.y),Mathf.Abs(orbScale.z)));
+            float safeDiameter=Mathf.Max(.005f,scaledDiameter);
+            e.sparks[i]=AddParticles(orb.transform,Color.black,safeDiameter,false);
             e.worldDiameter[i]=safeDiameter;
-            e.mist[i]=AddTrailMist(det.transform,Color.black,safeDiameter);
-            Light light=det.AddComponent<Light>(); light.type=LightType.Point; light.color=colors[i]; light.range=2f; light.intensity=1.3f; light.renderMode=LightRenderMode.ForcePixel; light.shadows=LightShadows.None; light.cullingMask=~0;
+            e.mist[i]=AddTrailMist(orb.transform,Color.black,safeDiameter);
+            Light light=orb.AddComponent<Light>(); light.type=LightType.Point; light.color=colors[i]; light.range=2f; light.intensity=1.3f; light.renderMode=LightRenderMode.ForcePixel; light.shadows=LightShadows.None; light.cullingMask=~0;
         }
         // Orbs are placed before activation so the first rendered frame does not show them at
         // their bases.
@@ -298,7 +298,7 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
         // The original renderer is hidden only after everything succeeded. The catch below
         // restores it and destroys the partial root.
         r.enabled=false; attached.Add(f.GetInstanceID(),e);
-        Logger.LogInfo("V5.4 effects attached: mesh="+f.sharedMesh.name+" vertices="+f.sharedMesh.vertexCount+" bounds="+original.size+" world="+r.bounds.size+"; 8 animated cores, spark trails, tapered trail mist and 8 point lights. Visual verification required.");
+        Logger.LogInfo("V5.4 effects attached: mesh="+f.sharedMesh.name+" vertices="+f.sharedMesh.vertexCount+" bounds="+meshBounds.size+" world="+r.bounds.size+"; 8 animated cores, spark trails, tapered trail mist and 8 point lights. Visual verification required.");
         }catch{ r.enabled=e.originalEnabled; UnityEngine.Object.Destroy(e.root); throw; }
     }
     private ParticleSystem AddParticles(Transform parent, Color tint, float diameter, bool mist){
@@ -371,23 +371,23 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
     /// <summary>
     /// Uniform value in [a, b).
     /// </summary>
-    private float R(float a,float b){return a+(b-a)*(float)emberRandom.NextDouble();}
+    private float RandomRange(float a,float b){return a+(b-a)*(float)emberRandom.NextDouble();}
     private bool DetachSpark(Effect e){
         if(e.embers.Count>=EmberCapacity)return false;
         int orb=emberRandom.Next(e.orbs.Length);
         if(e.orbs[orb]==null)return false;
         float foot=e.worldDiameter[orb]*12f/OrbDiameterInches;
         float[] quadrants=new[]{0f,90f,180f,270f};
-        float angle=(quadrants[e.nextEmberOrb%quadrants.Length]+R(-7f,7f))*Mathf.Deg2Rad;
+        float angle=(quadrants[e.nextEmberOrb%quadrants.Length]+RandomRange(-7f,7f))*Mathf.Deg2Rad;
         Vector3 axis=new Vector3(Mathf.Sin(angle),0f,Mathf.Cos(angle));
         FallingEmber x=new FallingEmber();
         x.origin=e.orbs[orb].position; x.position=x.origin;
         x.axis=axis;
         x.u=Vector3.Cross(axis,Vector3.up).normalized;
         x.v=Vector3.Cross(axis,x.u).normalized;
-        x.foot=foot; x.speed=R(22f,28f)*foot; x.duration=R(7f,10f)*foot/x.speed;
-        x.radius=.0625f*foot; x.turns=R(12f,16f)*(emberRandom.Next(2)==0?-1f:1f); x.phase=R(0f,6.28318530718f);
-        x.size=foot*R(.055f,.075f); x.nextSample=SampleStep; x.position=Flight(x,0f);
+        x.foot=foot; x.speed=RandomRange(22f,28f)*foot; x.duration=RandomRange(7f,10f)*foot/x.speed;
+        x.radius=.0625f*foot; x.turns=RandomRange(12f,16f)*(emberRandom.Next(2)==0?-1f:1f); x.phase=RandomRange(0f,6.28318530718f);
+        x.size=foot*RandomRange(.055f,.075f); x.nextSample=SampleStep; x.position=Flight(x,0f);
         e.embers.Add(x); e.nextEmberOrb++;
         return true;
     }
@@ -398,9 +398,9 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
     private void Deposit(Effect e,FallingEmber x,Vector3 pos,float born){
         if(e.residue.Count>=ResidueCapacity)return;
         Residue r=new Residue();
-        r.position=pos; r.born=born; r.hold=R(3f,5f); r.fall=R(.8f,1.6f);
-        r.foot=x.foot; r.size=x.foot*R(.035f,.055f); r.phase=R(0f,6.28f);
-        r.drift=new Vector3(R(-.22f,.22f),0f,R(-.22f,.22f))*x.foot;
+        r.position=pos; r.born=born; r.hold=RandomRange(3f,5f); r.fall=RandomRange(.8f,1.6f);
+        r.foot=x.foot; r.size=x.foot*RandomRange(.035f,.055f); r.phase=RandomRange(0f,6.28f);
+        r.drift=new Vector3(RandomRange(-.22f,.22f),0f,RandomRange(-.22f,.22f))*x.foot;
         r.seed=(uint)emberRandom.Next(1,int.MaxValue);
         e.residue.Add(r);
     }
@@ -442,7 +442,7 @@ public sealed class RegularDancingLightsRuntime : BaseUnityPlugin {
         }
         if(e.nextEmberOrb<VolleyShots && now>=e.nextEmberTime){
             DetachSpark(e);
-            e.nextEmberTime=now+R(.14f,.20f);
+            e.nextEmberTime=now+RandomRange(.14f,.20f);
         }
         for(int i=0;i<e.embers.Count;i++){
             FallingEmber x=e.embers[i];
